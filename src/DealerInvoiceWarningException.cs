@@ -1,0 +1,12 @@
+namespace Allevik.Platform.Server;
+
+/// <summary>
+///  انری برای پایان دستور و بازگشت اطلاعات هشدار به واسط کاربری می باشد
+/// </summary>
+
+internal sealed class DealerInvoiceWarningException:Exception
+{
+    internal string Key { get; }
+
+    internal int Status { get; }
+}
