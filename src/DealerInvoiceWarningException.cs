@@ -6,6 +6,12 @@ namespace Allevik.Platform.Server;
 
 internal sealed class DealerInvoiceWarningException:Exception
 {
+    internal DealerInvoiceWarningException(string key, int status, string message) : base(message)
+    {
+        Key = key;
+        Status = status;
+    }
+
     internal string Key { get; }
 
     internal int Status { get; }

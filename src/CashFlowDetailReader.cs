@@ -1,0 +1,38 @@
+using Microsoft.Data.SqlClient;
+using Allevik.Platform.Application;
+namespace Allevik.Platform.Server;
+/// <summary>
+/// Runs a cash-flow detail's statements for one company and date range and shapes their rows.
+/// </summary>
+internal static class CashFlowDetailReader
+{
+    /// <summary>
+    /// Each statement runs as its own command with @TARIHBAS, @TARIHBIT and @company; its columns are
+    /// read by position and named by r.Fields.
+    /// </summary>
+    internal static async Task<object> Read(SqlConnection c, SqlTransaction? tx, int timeout, string company, CashFlowDetailRequest r, CustomerAccess access, CancellationToken ct)
+    {
+        var rows = new List<Dictionary<string, object?>>();
+        foreach (var sql in r.Statements)
+        {
+            await using var cmd = new SqlCommand(sql, c, tx) { CommandTimeout = timeout };
+            cmd.Parameters.AddWithValue("@TARIHBAS", r.From);
+            cmd.Parameters.AddWithValue("@TARIHBIT", r.To);
+            cmd.Parameters.AddWithValue("@company", company);
+            await using var reader = await cmd.ExecuteReaderAsync(ct);
+            while (await reader.ReadAsync(ct))
+            {
+                var row = new Dictionary<string, object?>();
+                for (var i = 0; i < r.Fields.Length; i++) row[r.Fields[i]] = reader.IsDBNull(i) ? null : reader.GetValue(i);
+                rows.Add(row);
+            }
+        }
+        IEnumerable<Dictionary<string, object?>> shown = rows;
+        if (r.CheckAccess) shown = shown.Where(x => access.Allows(Convert.ToString(x[r.Fields[15]])));
+        // OrderBy is stable, so rows due on the same date keep the order of their statements.
+        if (r.OrderByDue) shown = shown.OrderBy(x => x[r.Fields[1]] as DateTime?);
+        var list = shown.ToList();
+        if (!r.Totals) return new { r.Filter, Rows = list };
+        return new { r.Filter, Rows = list, Payment = list.Sum(x => Convert.ToDecimal(x[r.Fields[5]] ?? 0)), Collection = list.Sum(x => Convert.ToDecimal(x[r.Fields[6]] ?? 0)) };
+    }
+}
