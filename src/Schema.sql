@@ -1,0 +1,21 @@
+-- The tables that the daily cash-flow detail reads, with just the columns that its statements use.
+CREATE TABLE Cariler (CariId int, Kodu nvarchar(50), Adi nvarchar(200));
+CREATE TABLE ProjeKodlari (Id int, Kodu nvarchar(50), Adi nvarchar(200));
+CREATE TABLE Dovizturleri (DovizTuru int, MerkezBankasıKodu nvarchar(10));
+CREATE TABLE DovizKurlari (DovizTuru int, Tarih datetime, AlisKuru decimal(18,2));
+CREATE TABLE Cekler (SirketKodu nvarchar(20), Tur int, Durumu int, Vade datetime, BorcluAdi nvarchar(200), Tutar decimal(18,2), DovizTutari decimal(18,2), DovizTuru int, Banka nvarchar(100), VerilenCariId int, VerenCariId int, ProjeId int, Aciklama nvarchar(250));
+CREATE TABLE Senetler (SirketKodu nvarchar(20), Tur int, Durumu int, Vade datetime, BorcluAdi nvarchar(200), Tutar decimal(18,2), DovizTutari decimal(18,2), DovizTuru int, OdemeYeri nvarchar(100), VerilenCariId int, VerenCariId int, ProjeId int, Aciklama nvarchar(250));
+CREATE TABLE VisaPoslar (PosId int, Adi nvarchar(100));
+CREATE TABLE BankaHareketleri (HareketBelgeId int, VisaPosId int, VisaPosCozuldu bit);
+CREATE TABLE CariHareketleri (SirketKodu nvarchar(20), Turu int, HareketBelgeId int, PosId int, CariId int, ProjeId int, Vade datetime, Tutar decimal(18,2), DovizTutar decimal(18,2), DovizTuru int, Aciklama nvarchar(250));
+CREATE TABLE DigerOdemeVeAlacaklar (SirketKodu nvarchar(20), Grup nvarchar(100), Tarih datetime, Odeme decimal(18,2), Alacak decimal(18,2), Aciklama nvarchar(250));
+CREATE TABLE Kredi (Id int, No nvarchar(50), Aciklama nvarchar(250), DovizTuru int);
+CREATE TABLE KrediOdemePlani (SirketKodu nvarchar(20), KrediId int, Vade datetime, TaksitTutari decimal(18,2), OdenenTutar decimal(18,2), Aciklama nvarchar(250));
+CREATE TABLE Akreditifler (SirketKodu nvarchar(20), Id int, No nvarchar(50), Aciklama nvarchar(250), DovizTuru int, CariId int, Durumu int);
+CREATE TABLE AkreditifOdemePlani (SirketKodu nvarchar(20), AkreditifId int, Vade datetime, TaksitTutari decimal(18,2), OdenenTutar decimal(18,2), DovizTuru int, Aciklama nvarchar(250));
+CREATE TABLE Teminatlar (Id int, Tur int, No nvarchar(50), Aciklama nvarchar(250), DovizTuru int, VerilenCariId int, VerenCariId int);
+CREATE TABLE TeminatKomisyonlari (SirketKodu nvarchar(20), TeminatId int, Tarih datetime, Tutar decimal(18,2), FaturaGeldi bit, Aciklama nvarchar(250));
+CREATE TABLE BankaDbsTanimlari (Id int, No nvarchar(50), Aciklama nvarchar(250));
+CREATE TABLE BankaDbsKayitlari (SirketKodu nvarchar(20), Turu int, TanimId int, CariId int, VadeTarihi datetime, DovizTutar decimal(18,2), DovizTuru int, Kapandi bit);
+CREATE TABLE PlanliOdemeFisi (SirketKodu nvarchar(20), Id int, CariId int, Aciklama nvarchar(250));
+CREATE TABLE PlanliOdemeDetayi (PlanliOdemeFisId int, Vade datetime, Tutar decimal(18,2), DovizTutar decimal(18,2), DovizTuru int, Aciklama nvarchar(250));
