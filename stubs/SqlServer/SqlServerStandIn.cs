@@ -281,7 +281,7 @@ public sealed class SqlServerStandIn : IDisposable
     /// `+ '' +` joins strings with ||, and `[Name]=expr` or `Name=expr` in the outer select list
     /// becomes `expr AS [Name]`.
     /// </summary>
-    internal static string Translate(string sql)
+    static string Translate(string sql)
     {
         sql = Regex.Replace(sql, @"\b(DATEPART|DATENAME)\s*\(\s*(\w+)\s*,", "$1('$2',", RegexOptions.IgnoreCase);
         sql = Regex.Replace(sql, @"\bISNULL\s*\(", "IFNULL(", RegexOptions.IgnoreCase);
