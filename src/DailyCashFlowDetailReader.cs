@@ -11,7 +11,7 @@ internal static class DailyCashFlowDetailReader
     /// Builds the statement list and hands it to the shared detail reader; nothing runs against the
     /// connection here, and tx may be null.
     /// </summary>
-    internal static Task<object> Read(SqlConnection c, SqlTransaction? tx, int timeout, string company, DailyCashFlowFilter f, CustomerAccess access, CancellationToken ct)
+    internal static Task<object> Read(SqlConnection connection, SqlTransaction? tx, int timeout, string company, DailyCashFlowFilter filter, CustomerAccess access, CancellationToken ct)
     {
         // Every statement must return the same 16 columns in the same order: type, due date,
         // counterparty, month label, year, payment, collection, bank, account name, project code,
@@ -35,6 +35,6 @@ internal static class DailyCashFlowDetailReader
         };
         // The filter's date range, the statements and the daily detail field list go to the shared
         // reader together with the filter itself.
-        return CashFlowDetailReader.Read(c,tx,timeout,company,new CashFlowDetailRequest(f.From,f.To,sql,DailyCashFlowRules.DetailFields,true,true,true,f),access,ct);
+        return CashFlowDetailReader.Read(connection,tx,timeout,company,new CashFlowDetailRequest(filter.From,filter.To,sql,DailyCashFlowRules.DetailFields,true,true,true,filter),access,ct);
     }
 }

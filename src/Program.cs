@@ -13,10 +13,10 @@ if (args.Length < 3 || !TryDate(args[1], out var from) || !TryDate(args[2], out 
 }
 try
 {
-    await using var c = new SqlConnection(Environment.GetEnvironmentVariable("PLATFORM_DB"));
-    await c.OpenAsync();
+    await using var connection = new SqlConnection(Environment.GetEnvironmentVariable("PLATFORM_DB"));
+    await connection.OpenAsync();
     var access = new CustomerAccess(args.Length > 3 ? args[3..].ToHashSet() : null);
-    var result = await DailyCashFlowDetailReader.Read(c, null, 60, args[0], new DailyCashFlowFilter(from, to), access, CancellationToken.None);
+    var result = await DailyCashFlowDetailReader.Read(connection, null, 60, args[0], new DailyCashFlowFilter(from, to), access, CancellationToken.None);
     Console.WriteLine(JsonSerializer.Serialize(result, new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
     return 0;
 }

@@ -13,26 +13,26 @@ public class DailyCashFlowDetailTests
     public async Task Lists_what_falls_due_in_the_range_for_the_company_and_the_allowed_customers()
     {
         using var server = new SqlServerStandIn(0, Path.Combine(AppContext.BaseDirectory, "../../../../src/Schema.sql"));
-        await using var c = new SqlConnection($"Server=127.0.0.1,{server.Port};User ID=test;Password=test;Encrypt=False");
-        await c.OpenAsync();
+        await using var connection = new SqlConnection($"Server=127.0.0.1,{server.Port};User ID=test;Password=test;Encrypt=False");
+        await connection.OpenAsync();
         DateTime Day(int month, int day) => new(2026, month, day);
-        await Insert(c, "Cariler", 1, "C001", "Birinci Cari");
-        await Insert(c, "Cariler", 2, "C002", "İkinci Cari");
-        await Insert(c, "Dovizturleri", 2, "USD");
-        await Insert(c, "DovizKurlari", 2, Day(1, 1), 30);
-        await Insert(c, "DovizKurlari", 2, Day(2, 1), 32);
+        await Insert(connection, "Cariler", 1, "C001", "Birinci Cari");
+        await Insert(connection, "Cariler", 2, "C002", "İkinci Cari");
+        await Insert(connection, "Dovizturleri", 2, "USD");
+        await Insert(connection, "DovizKurlari", 2, Day(1, 1), 30);
+        await Insert(connection, "DovizKurlari", 2, Day(2, 1), 32);
         // Cekler and Senetler: company, type (2 ours, 1 a customer's), state, due, debtor, amount, foreign
         // amount, currency, bank, given to, given by, project, description
-        await Insert(c, "Cekler", "A", 2, 0, Day(3, 31), "Bizim çek", 1500, 1500, null, "Ziraat", null, null, null, "son gün");
-        await Insert(c, "Senetler", "A", 1, 0, Day(3, 1), "Senet borçlusu", 700, 700, null, "Kasa", null, 1, null, "ilk gün");
-        await Insert(c, "Cekler", "A", 1, 0, Day(3, 10), "Gizli", 90, 90, null, "X", null, 2, null, "customer not allowed");
-        await Insert(c, "Cekler", "B", 2, 0, Day(3, 10), "Başka şirket", 80, 80, null, "X", null, null, null, "other company");
-        await Insert(c, "Cekler", "A", 2, 0, Day(4, 1), "Sonra", 70, 70, null, "X", null, null, null, "after the range");
-        await Insert(c, "DigerOdemeVeAlacaklar", "A", "Kira", Day(3, 15), 0, 250, "kira alacağı");
-        await Insert(c, "Kredi", 9, "K9", "Dolar kredisi", 2);
-        await Insert(c, "KrediOdemePlani", "A", 9, Day(3, 15), 100, 40, "taksit");
+        await Insert(connection, "Cekler", "A", 2, 0, Day(3, 31), "Bizim çek", 1500, 1500, null, "Ziraat", null, null, null, "son gün");
+        await Insert(connection, "Senetler", "A", 1, 0, Day(3, 1), "Senet borçlusu", 700, 700, null, "Kasa", null, 1, null, "ilk gün");
+        await Insert(connection, "Cekler", "A", 1, 0, Day(3, 10), "Gizli", 90, 90, null, "X", null, 2, null, "customer not allowed");
+        await Insert(connection, "Cekler", "B", 2, 0, Day(3, 10), "Başka şirket", 80, 80, null, "X", null, null, null, "other company");
+        await Insert(connection, "Cekler", "A", 2, 0, Day(4, 1), "Sonra", 70, 70, null, "X", null, null, null, "after the range");
+        await Insert(connection, "DigerOdemeVeAlacaklar", "A", "Kira", Day(3, 15), 0, 250, "kira alacağı");
+        await Insert(connection, "Kredi", 9, "K9", "Dolar kredisi", 2);
+        await Insert(connection, "KrediOdemePlani", "A", 9, Day(3, 15), 100, 40, "taksit");
 
-        var result = await DailyCashFlowDetailReader.Read(c, null, 60, "A", new DailyCashFlowFilter(Day(3, 1), Day(3, 31)), new CustomerAccess(new HashSet<string> { "C001" }), CancellationToken.None);
+        var result = await DailyCashFlowDetailReader.Read(connection, null, 60, "A", new DailyCashFlowFilter(Day(3, 1), Day(3, 31)), new CustomerAccess(new HashSet<string> { "C001" }), CancellationToken.None);
 
         var json = JsonDocument.Parse(JsonSerializer.Serialize(result)).RootElement;
         var rows = json.GetProperty("Rows").EnumerateArray().ToList();
@@ -63,9 +63,9 @@ public class DailyCashFlowDetailTests
         Assert.StartsWith("usage: ", error.ToString());
     }
 
-    static async Task Insert(SqlConnection c, string table, params object?[] values)
+    static async Task Insert(SqlConnection connection, string table, params object?[] values)
     {
-        await using var command = new SqlCommand($"INSERT INTO {table} VALUES ({string.Join(",", values.Select((_, i) => "@p" + i))})", c);
+        await using var command = new SqlCommand($"INSERT INTO {table} VALUES ({string.Join(",", values.Select((_, i) => "@p" + i))})", connection);
         for (var i = 0; i < values.Length; i++) command.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
         await command.ExecuteNonQueryAsync();
     }
